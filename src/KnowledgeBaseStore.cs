@@ -56,7 +56,7 @@ namespace KnowledgeBase
             {
                 ReadFile();
             }
-            catch (Exception) {
+            catch (FileNotFoundException) {
                 // no action
             }
         }
@@ -69,7 +69,7 @@ namespace KnowledgeBase
             {
                 ReadFile();
             }
-            catch (Exception) {
+            catch (FileNotFoundException) {
                 // no action
             }
         }
@@ -103,7 +103,7 @@ namespace KnowledgeBase
                     // ReadData then starts from it instead of reading past it.
                     dsData = ReadSchema(br, ref rt);
                 }
-                // When rt is still empty, ReadData reads the first tag itself.
+                // When rt is still empty, ReadData reads the first tag itself, if there is one.
                 ReadData(br, rt);
             }
             finally
@@ -126,7 +126,7 @@ namespace KnowledgeBase
                     SalvaFile(false);
                 }
                 catch (Exception) {
-                    // no action
+                    throw;
                 }
             }
         }
@@ -144,7 +144,7 @@ namespace KnowledgeBase
                     SalvaFile(false);
                 }
                 catch (Exception) {
-                    // no action
+                    throw;
                 }
             }
         }
@@ -161,7 +161,7 @@ namespace KnowledgeBase
                 SalvaFile(false);
             }
             catch (Exception) {
-                // no action
+                throw;
             }
         }
 
@@ -175,7 +175,7 @@ namespace KnowledgeBase
                     SalvaFile(true);
                 }
                 catch (Exception) {
-                    // no action
+                    throw;
                 }
             }
         }
@@ -191,7 +191,7 @@ namespace KnowledgeBase
                     SalvaFile(true);
                 }
                 catch (Exception) {
-                    // no action
+                    throw;
                 }
             }
         }
@@ -206,7 +206,7 @@ namespace KnowledgeBase
                 SalvaFile(true);
             }
             catch (Exception) {
-                // no action
+                throw;
             }
         }
 
@@ -262,7 +262,8 @@ namespace KnowledgeBase
             string ParentTable = "";
             string Relname = "";
 
-            TipoRec = r.ReadString();
+            // An empty file, as saveFile(file, ds) writes for a data set with no tables, has no tag.
+            TipoRec = r.BaseStream.Position < r.BaseStream.Length ? r.ReadString() : "";
             // The loop ends on end of file, turned into "" below, or on "DT", the start of the
             // data section.
             while (TipoRec != "" & TipoRec != "DT")
@@ -431,7 +432,8 @@ namespace KnowledgeBase
             object[] itemarray = null;
             int i = 0;
 
-            if (sRecType == "")
+            // A file without rows ends before any data tag.
+            if (sRecType == "" & r.BaseStream.Position < r.BaseStream.Length)
             {
                 sRecType = r.ReadString();
             }

@@ -126,6 +126,15 @@ public class KnowledgeBaseStoreTests : IDisposable
 
         empty.saveFile(FilePath("kb.dat"), new DataSet());
         Assert.Equal(0, new FileInfo(FilePath("kb.dat")).Length);
+        var vuoto = new KnowledgeBaseStore();
+        vuoto.loadFile(FilePath("kb.dat"));
+        Assert.Empty(vuoto.dsData.Tables);
+
+        new KnowledgeBaseStore().saveFile(FilePath("schema.dat"), Sample().Clone());
+        var schema = new KnowledgeBaseStore();
+        schema.loadFile(FilePath("schema.dat"));
+        Assert.Single(schema.dsData.Relations);
+        Assert.Empty(schema.dsData.Tables["Righe"].Rows);
     }
 
     [Fact]
@@ -160,7 +169,7 @@ public class KnowledgeBaseStoreTests : IDisposable
     }
 
     [Fact]
-    public void LoadOfMissingFileLeavesDataSetAsItWas()
+    public void MissingFileIsSkippedOtherErrorsReachTheCaller()
     {
         var ds = Sample();
         var store = new KnowledgeBaseStore();
@@ -168,5 +177,15 @@ public class KnowledgeBaseStoreTests : IDisposable
         store.loadFile(FilePath("manca.dat"));
         Assert.Same(ds, store.dsData);
         Assert.Equal(2, ds.Tables["Ordini"].Rows.Count);
+
+        Assert.Throws<DirectoryNotFoundException>(() => store.saveFile(FilePath("manca/kb.dat"), ds));
+        using (var bw = new BinaryWriter(File.Create(FilePath("errato.dat")), new UTF8Encoding(true)))
+        {
+            foreach (var s in new[] { "DT", "Ordini", "RW", "Anno", "x" })
+            {
+                bw.Write(s);
+            }
+        }
+        Assert.Throws<FormatException>(() => store.loadFile(FilePath("errato.dat")));
     }
 }
