@@ -431,6 +431,10 @@ namespace KnowledgeBase
             DataTable CurrentTable = null;
             object[] itemarray = null;
             int i = 0;
+            // Tables come in dsData order, so a child table may come before its parent. The
+            // constraints are checked once all rows are in.
+            bool bVincoli = dsData.EnforceConstraints;
+            dsData.EnforceConstraints = false;
 
             // A file without rows ends before any data tag.
             if (sRecType == "" & r.BaseStream.Position < r.BaseStream.Length)
@@ -601,6 +605,7 @@ namespace KnowledgeBase
             {
                 CurrentTable.Rows.Add(itemarray);
             }
+            dsData.EnforceConstraints = bVincoli;
         }
 
         // salvataggio schema
@@ -664,9 +669,19 @@ namespace KnowledgeBase
 
                     foreach (DataRow dr in dt.Rows)
                     {
+                        // A deleted row is no longer part of the data and has no values to read.
+                        if (dr.RowState == DataRowState.Deleted)
+                        {
+                            continue;
+                        }
                         w.Write("RW");                      // nuova riga su tabella corrente
                         foreach (DataColumn cl in dt.Columns)
                         {
+                            // A null value gets no record, so ReadData leaves the column null.
+                            if (dr.IsNull(cl))
+                            {
+                                continue;
+                            }
                             w.Write(cl.ColumnName);
                             if (cl.DataType.ToString() == "System.DateTime")
                             {

@@ -78,6 +78,34 @@ public class KnowledgeBaseStoreTests : IDisposable
     }
 
     [Fact]
+    public void RoundTripKeepsNullsSkipsDeletedRowsAndLoadsChildTablesFirst()
+    {
+        var ds = new DataSet();
+        var figli = ds.Tables.Add("Figli");
+        figli.Columns.Add("IdPadre", typeof(int));
+        figli.Columns.Add("Quantita", typeof(int));
+        figli.Columns.Add("Nota", typeof(string));
+        figli.Columns.Add("Evaso", typeof(bool));
+        figli.Columns.Add("Data", typeof(DateTime));
+        var padri = ds.Tables.Add("Padri");
+        padri.Columns.Add("Id", typeof(int));
+        ds.Relations.Add("PadriFigli", padri.Columns["Id"], figli.Columns["IdPadre"]);
+        padri.Rows.Add(1);
+        padri.Rows.Add(2);
+        figli.Rows.Add(1, null, null, null, null);
+        ds.AcceptChanges();
+        padri.Rows[1].Delete();
+        new KnowledgeBaseStore().saveFile(FilePath("kb.dat"), ds);
+
+        var store = new KnowledgeBaseStore();
+        store.loadFile(FilePath("kb.dat"));
+        Assert.Equal(new object[] { 1 }, Assert.Single(store.dsData.Tables["Padri"].Rows.Cast<DataRow>()).ItemArray);
+        Assert.Equal(new object[] { 1, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value },
+                     Assert.Single(store.dsData.Tables["Figli"].Rows.Cast<DataRow>()).ItemArray);
+        Assert.True(store.dsData.EnforceConstraints);
+    }
+
+    [Fact]
     public void OnlyDataFileIsAppendedToExistingTables()
     {
         var ds = Sample();
