@@ -39,6 +39,15 @@ public class KnowledgeBaseStoreTests : IDisposable
         return ds;
     }
 
+    private void WriteRecords(string name, params string[] records)
+    {
+        using var bw = new BinaryWriter(File.Create(FilePath(name)), new UTF8Encoding(true));
+        foreach (var s in records)
+        {
+            bw.Write(s);
+        }
+    }
+
     private static string[] Names(DataColumn[] cols) => cols.Select(c => c.ColumnName).ToArray();
 
     private static void AssertSameRows(DataTable expected, DataTable actual)
@@ -168,14 +177,8 @@ public class KnowledgeBaseStoreTests : IDisposable
     [Fact]
     public void ReaderValueRules()
     {
-        using (var bw = new BinaryWriter(File.Create(FilePath("valori.dat")), new UTF8Encoding(true)))
-        {
-            foreach (var s in new[] { "DT", "T", "RW", "Giorno", "25/12/2010 13:45:30", "Mese", "12/25/2010 13:45:30",
-                                      "Vuota", "", "Numero", "" })
-            {
-                bw.Write(s);
-            }
-        }
+        WriteRecords("valori.dat", "DT", "T", "RW", "Giorno", "25/12/2010 13:45:30", "Mese", "12/25/2010 13:45:30",
+                     "Vuota", "", "Numero", "");
         var ds = new DataSet();
         var t = ds.Tables.Add("T");
         t.Columns.Add("Giorno", typeof(DateTime));
@@ -207,13 +210,7 @@ public class KnowledgeBaseStoreTests : IDisposable
         Assert.Equal(2, ds.Tables["Ordini"].Rows.Count);
 
         Assert.Throws<DirectoryNotFoundException>(() => store.saveFile(FilePath("manca/kb.dat"), ds));
-        using (var bw = new BinaryWriter(File.Create(FilePath("errato.dat")), new UTF8Encoding(true)))
-        {
-            foreach (var s in new[] { "DT", "Ordini", "RW", "Anno", "x" })
-            {
-                bw.Write(s);
-            }
-        }
+        WriteRecords("errato.dat", "DT", "Ordini", "RW", "Anno", "x");
         Assert.Throws<FormatException>(() => store.loadFile(FilePath("errato.dat")));
     }
 }
