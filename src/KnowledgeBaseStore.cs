@@ -259,8 +259,8 @@ namespace KnowledgeBase
             DataColumn[] prevpk = null;
             int NumPkCols = 0;
             int i = 0;
-            string ParentTable = "";
-            string Relname = "";
+            string RelationName = "";
+            string RelTable = "";
 
             // An empty file, as saveFile(file, ds) writes for a data set with no tables, has no tag.
             TipoRec = r.BaseStream.Position < r.BaseStream.Length ? r.ReadString() : "";
@@ -321,27 +321,26 @@ namespace KnowledgeBase
                         // completa primary key tabella corrente
                         if (NumPkCols > 0)
                         {
-                            // An empty Relname means the pending columns are the last table's
-                            // primary key. Otherwise they belong to the previous relation.
-                            if (Relname == "")
+                            // An empty RelTable means no relation has started yet, so the
+                            // pending columns are the last table's primary key. Otherwise they
+                            // belong to the previous relation.
+                            if (RelTable == "")
                             {
                                 tb.PrimaryKey = pk;
                             }
                             else
                             {
-                                // This overload takes the relation name first, so ParentTable
-                                // holds the name written right after RELTM. pk holds the parent
-                                // columns and prevpk the child columns.
-                                ds.Relations.Add(ParentTable, pk, prevpk);
+                                // pk holds the parent columns and prevpk the child columns.
+                                ds.Relations.Add(RelationName, pk, prevpk);
                             }
                         }
                         NumPkCols = 0;
                         pk = new DataColumn[NumPkCols];
                         PrevRec = TipoRec;
-                        // In the order SaveSchema writes, the first string is the relation name
-                        // and the second is the parent table name.
-                        ParentTable = r.ReadString();
-                        Relname = r.ReadString();
+                        // In the order SaveSchema writes, the relation name comes first, then
+                        // the parent table, where the following column names are looked up.
+                        RelationName = r.ReadString();
+                        RelTable = r.ReadString();
                         break;
                     // inizio definizione relazione figlia
                     case "RELTD":
@@ -362,9 +361,9 @@ namespace KnowledgeBase
                         prevpk = new DataColumn[NumPkCols];
                         NumPkCols = 0;
                         PrevRec = TipoRec;
-                        // From here on, Relname names the child table, where the following column
+                        // From here on, RelTable names the child table, where the following column
                         // names are looked up.
-                        Relname = r.ReadString();
+                        RelTable = r.ReadString();
                         break;
                     default:
                         // Any tag that is not a keyword is a column name. Its meaning depends on
@@ -384,13 +383,13 @@ namespace KnowledgeBase
                                 {
                                     pk[i] = prevpk[i];
                                 }
-                                pk[NumPkCols - 1] = ds.Tables[Relname].Columns[TipoRec];
+                                pk[NumPkCols - 1] = ds.Tables[RelTable].Columns[TipoRec];
                                 break;
                             // definizione colonna per relazione child
                             case "RELTD":
                                 // Child columns fill prevpk in order, matching the parent columns
                                 // in pk position by position.
-                                prevpk[NumPkCols] = ds.Tables[Relname].Columns[TipoRec];
+                                prevpk[NumPkCols] = ds.Tables[RelTable].Columns[TipoRec];
                                 NumPkCols++;
                                 break;
                         }
@@ -412,13 +411,13 @@ namespace KnowledgeBase
             // relation.
             if (NumPkCols > 0)
             {
-                if (Relname == "")
+                if (RelTable == "")
                 {
                     tb.PrimaryKey = pk;
                 }
                 else
                 {
-                    ds.Relations.Add(ParentTable, pk, prevpk);
+                    ds.Relations.Add(RelationName, pk, prevpk);
                 }
             }
             sRecType = TipoRec;
