@@ -250,7 +250,6 @@ namespace KnowledgeBase
             DataSet ds = new DataSet();
             DataTable tb = new DataTable();
             DataColumn col;
-            Type ColType;
             string TipoRec;
             string PrevRec = "";
             // pk collects the current table's key columns, or the parent columns of a relation.
@@ -287,8 +286,7 @@ namespace KnowledgeBase
                         // The type is stored as its full name, for example "System.Int32", and
                         // resolved with Type.GetType. Names outside mscorlib need to be
                         // assembly-qualified to resolve.
-                        ColType = System.Type.GetType(r.ReadString());
-                        col.DataType = ColType;
+                        col.DataType = Type.GetType(r.ReadString());
                         col.AutoIncrement = r.ReadBoolean();
                         break;
                     case "KEY":     // definizione primary key
@@ -688,7 +686,7 @@ namespace KnowledgeBase
                                 // DateTime.MinValue, so reading it back does not depend on date
                                 // formats. Other values use ToString and are parsed back with
                                 // Convert.
-                                w.Write(((System.DateTime)dr.ItemArray[cl.Ordinal]).Ticks.ToString());
+                                w.Write(((DateTime)dr.ItemArray[cl.Ordinal]).Ticks.ToString());
                             }
                             else
                             {
